@@ -319,7 +319,7 @@ namespace UnityEngine
         public static Texture2D CaptureScreenshotAsTexture()
         {
             var t = new Texture2D(Screen.width, Screen.height);
-            t.SetPixels(Enumerable.Repeat(Color.black, Screen.width * Screen.height).ToArray());
+            Array.Fill(t.pixels, Color.black);
             return t;
         }
     }

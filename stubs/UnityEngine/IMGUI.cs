@@ -170,7 +170,7 @@ namespace UnityEngine
         public static GUISkin skin { get => theSkin ??= GUISkin.Default(); set => theSkin = value; }
 
         public static void SetNextControlName(string name) { }
-        public static void DrawTexture(Rect position, Texture image) { }
+        public static void DrawTexture(Rect position, Texture image) => GUIState.Record(null, "texture", GUIState.Clipped(position));
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
 
         public static void Label(Rect position, string text, GUIStyle style) => GUIState.Record(text, "label", GUIState.Clipped(position));
