@@ -9,7 +9,6 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0f, 0f);
-        public static Vector2 one => new Vector2(1f, 1f);
         public static Vector2 up => new Vector2(0f, 1f);
         public float sqrMagnitude => x * x + y * y;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -34,13 +33,11 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -87,7 +84,6 @@ namespace UnityEngine
         /// <summary>Around z, then x, then y, as the engine does.</summary>
         public static Quaternion Euler(float x, float y, float z) =>
             Axis(Vector3.up, y) * Axis(Vector3.right, x) * Axis(Vector3.forward, z);
-        public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
 
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
@@ -138,20 +134,6 @@ namespace UnityEngine
         {
             float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
             return d > 0.999999f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-        }
-
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                var f = this * Vector3.forward;
-                var u = this * Vector3.up;
-                float pitch = -MathF.Asin(Mathf.Clamp(f.y, -1f, 1f)) * Mathf.Rad2Deg;
-                float yaw = MathF.Atan2(f.x, f.z) * Mathf.Rad2Deg;
-                var flat = Inverse(Euler(pitch, yaw, 0f)) * u;
-                float roll = MathF.Atan2(-flat.x, flat.y) * Mathf.Rad2Deg;
-                return new Vector3(Mathf.Repeat(pitch, 360f), Mathf.Repeat(yaw, 360f), Mathf.Repeat(roll, 360f));
-            }
         }
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
@@ -279,7 +261,6 @@ namespace UnityEngine
             this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
             this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
             this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
-        public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p);
         public Vector3 MultiplyVector(Vector3 v) => new Vector3(
             this[0, 0] * v.x + this[0, 1] * v.y + this[0, 2] * v.z,
             this[1, 0] * v.x + this[1, 1] * v.y + this[1, 2] * v.z,
@@ -297,11 +278,7 @@ namespace UnityEngine
         public static int Min(int a, int b) => Math.Min(a, b);
         public static int Max(int a, int b) => Math.Max(a, b);
         public static float Sin(float v) => MathF.Sin(v);
-        public static float Cos(float v) => MathF.Cos(v);
-        public static float Tan(float v) => MathF.Tan(v);
-        public static float Atan(float v) => MathF.Atan(v);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-        public static float Sqrt(float v) => MathF.Sqrt(v);
         public static float Sign(float v) => v >= 0f ? 1f : -1f;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
@@ -321,7 +298,6 @@ namespace UnityEngine
             float d = Repeat(target - current, 360f);
             return d > 180f ? d - 360f : d;
         }
-        public static int RoundToInt(float v) => (int)MathF.Round(v);
     }
 
     public struct Ray
@@ -353,8 +329,6 @@ namespace UnityEngine
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size / 2f; }
         public Vector3 size => extents * 2f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
         public override string ToString() => "Center: " + center + ", Extents: " + extents;
     }
 }

@@ -22,7 +22,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
     }
 
     public class BoxCollider : Collider
@@ -64,7 +63,6 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             foreach (var box in Object.FindObjectsOfType<BoxCollider>())
                 if (box.enabled && (layerMask & (1 << box.gameObject.layer)) != 0
-                    && !(box.isTrigger && query == QueryTriggerInteraction.Ignore)
                     && box.Raycast(ray, maxDistance, out var hit))
                     hits.Add(hit);
             return hits.ToArray();
