@@ -120,7 +120,6 @@ namespace BepInEx.Configuration
 
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue is below minValue");
             min = minValue;
             max = maxValue;
         }

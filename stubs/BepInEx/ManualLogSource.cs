@@ -9,11 +9,9 @@ namespace BepInEx.Logging
 
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
-        public void LogFatal(object data) => Log("Fatal", data);
         public void LogError(object data) => Log("Error", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogMessage(object data) => Log("Message", data);
-        public void LogInfo(object data) => Log("Info", data);
         public void LogDebug(object data) => Log("Debug", data);
 
         void Log(string level, object data) =>
