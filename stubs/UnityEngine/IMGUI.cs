@@ -129,6 +129,17 @@ namespace UnityEngine
                 && Visible(screen) && screen.Contains(e.screenMouse);
         }
 
+        /// <summary>A clickable control: takes an id, is recorded, and is clicked by a left press over it (the press is used).</summary>
+        internal static bool Clicked(Rect local, string text, string kind)
+        {
+            NextId();
+            var s = Clipped(local);
+            Record(text, kind, s);
+            if (!MouseIn(s, EventType.MouseDown)) return false;
+            Event.current.Use();
+            return true;
+        }
+
         internal static void Record(string text, string kind, Rect screen)
         {
             if (Event.current == null || Event.current.type != EventType.Repaint || !Visible(screen)) return;
@@ -177,15 +188,7 @@ namespace UnityEngine
 
         public static void Box(Rect position, GUIContent content, GUIStyle style) => GUIState.Record(content?.text, "box", GUIState.Clipped(position));
 
-        public static bool Button(Rect position, GUIContent content, GUIStyle style)
-        {
-            GUIState.NextId();
-            var s = GUIState.Clipped(position);
-            GUIState.Record(content?.text, "button", s);
-            if (!GUIState.MouseIn(s, EventType.MouseDown)) return false;
-            Event.current.Use();
-            return true;
-        }
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => GUIState.Clicked(position, content?.text, "button");
 
         // The window being drawn (its rect moves with DragWindow), and the window drag in progress.
         static int windowId;

@@ -257,16 +257,8 @@ namespace UnityEngine
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) =>
             GUI.Label(Place(new GUIContent(text), style, options, false), text, style);
 
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options)
-        {
-            var r = Place(new GUIContent(text), style, options, false);
-            GUIState.NextId();
-            var s = GUIState.Clipped(r);
-            GUIState.Record(text, "toggle", s);
-            if (!GUIState.MouseIn(s, EventType.MouseDown)) return value;
-            Event.current.Use();
-            return !value;
-        }
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) =>
+            GUIState.Clicked(Place(new GUIContent(text), style, options, false), text, "toggle") ? !value : value;
 
         public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options)
         {
