@@ -38,7 +38,7 @@ namespace RunicInscriptions
 
 		public void Kindle() { bornAt = Time.time; }
 
-		public void SetSelected(bool on) { selected = on; }
+		public void SetSelected(bool on) { selected = on; Refresh(); }
 
 		public void Rebuild()
 		{
@@ -133,7 +133,7 @@ namespace RunicInscriptions
 		{
 			distance = 0f;
 			var plane = new Plane(-transform.forward, transform.position);
-			if (!plane.Raycast(ray, out distance))
+			if (!plane.Raycast(ray, out distance) || Vector3.Dot(ray.direction, plane.normal) > 0f)
 			{
 				// Single-sided text on a surface cannot be clicked from behind.
 				if (!Data.Style.DoubleSided && Data.OnSurface) return false;

@@ -55,6 +55,8 @@ namespace RunicInscriptions
         /// -1 means no save is pending. Otherwise it holds the unscaled time of the last live edit.
         /// </summary>
         float dirtyAt = -1f;
+        /// <summary>The frame placing was left by a right click (or Esc): that click does not act on the world too.</summary>
+        int backFrame = -1;
         internal Rect window = new Rect(30f, 80f, 470f, 760f);
         string status = "";
 
@@ -78,7 +80,7 @@ namespace RunicInscriptions
         /// <summary>Records where a named control is on screen.</summary>
         void Mark(string name, Rect r)
         {
-            if (Event.current.type == EventType.Layout) Marks[name] = ToScreen(r);
+            if (Event.current.type == EventType.Repaint) Marks[name] = ToScreen(r);
         }
         void Awake() { Instance = this; }
 
@@ -174,6 +176,7 @@ namespace RunicInscriptions
             }
             else if (Input.GetMouseButtonDown(1) || Input.GetKeyDown(KeyCode.Escape))
             {
+                backFrame = Time.frameCount;
                 StartEditing();
             }
             else if (Input.GetMouseButtonDown(2))
@@ -669,7 +672,8 @@ namespace RunicInscriptions
             if (e.type == EventType.MouseDown && e.button == 1)
             {
                 // This uses the mouse pointer, not the crosshair. A click on empty space
-                // deselects.
+                // deselects. The click that just left placing only comes back to the window.
+                if (Time.frameCount == backFrame) { e.Use(); return; }
                 var hit = Pick(cam.ScreenPointToRay(Input.mousePosition));
                 if (hit != null) Select(hit); else Deselect();
                 e.Use();
@@ -952,7 +956,11 @@ namespace RunicInscriptions
                     if (GUILayout.Button("Line", Styles.Button, GUILayout.Width(40f), GUILayout.Height(58f))) Type("\n");
                     // Del on empty text does nothing.
                     if (GUILayout.Button("Del", Styles.Button, GUILayout.Width(40f), GUILayout.Height(58f)) && RawText.Length > 0)
+                    {
+                        // As in Type, focus is dropped so the text area does not restore its copy.
+                        GUIUtility.keyboardControl = 0;
                         RawText = RawText.Substring(0, RawText.Length - 1);
+                    }
                 }
                 GUILayout.EndHorizontal();
             }

@@ -15,7 +15,9 @@ public class WindowTests(HostFixture host)
     {
         host.Fresh("Open2");
         var ui = Plugin.LocalCharacter().CharacterUI;
-        Assert.Contains("'Runic Inscriptions' window", host.Run("key F6", "screen"));
+        var shown = host.Run("key F6", "screen");
+        Assert.Contains("'Runic Inscriptions' window", shown);
+        Assert.Contains("'OUTWARD' textarea " + RuneWindow.Instance.Marks["textbox"], shown); // marked where it is drawn
         Assert.True(ui.IsMenuFocused);
         host.Run("click OUTWARD", "key Escape");
         Assert.True(RuneWindow.Instance.Open);
@@ -86,8 +88,13 @@ public class WindowTests(HostFixture host)
         host.Fresh("Pick7");
         var picked = host.Run("key F6", "key Tab", Carve, "key Tab", "click 960 367 1", "click Look", "wheel -100", "screen");
         Assert.Contains("'> OUTWARD' button", picked);
-        host.Run("click Move", "look 20 10", Carve);
+        host.Run("click Move", "look 20 10", Carve, "frames 80", "click Done");
         Assert.True(host.Own("Pick7").Single().Position.x > 5f);
+        var view = InscriptionStore.Views.Single();
+        var glow = view.Data.Style.Color * view.Data.Style.Brightness;
+        glow.a = 1f;
+        Assert.Equal(glow, view.GetComponent<MeshRenderer>().sharedMaterial.GetColor("_EmissionColor")); // no blink left
+        host.Run("click 960 367 1");
         Assert.Empty(HostFixture.Carvings(host.Run("click Delete", "screen", "level Idle")));
         Assert.Empty(host.Own("Pick7"));
     }

@@ -220,11 +220,13 @@ namespace UnityEngine
 
     public static class GUILayoutUtility
     {
-        public static Rect GetRect(float width, float height) => Flow.Place(width, height, null, null, false, true);
+        /// <summary>As in the engine, a rect asked for during the Layout event is a placeholder.</summary>
+        static Rect Laid(Rect r) => Event.current?.type == EventType.Layout ? new Rect(0f, 0f, 1f, 1f) : r;
+        public static Rect GetRect(float width, float height) => Laid(Flow.Place(width, height, null, null, false, true));
         public static Rect GetRect(float width, float height, GUIStyle style, params GUILayoutOption[] options) =>
-            Flow.Place(width, height, style, options, false, true);
+            Laid(Flow.Place(width, height, style, options, false, true));
         /// <summary>The last control's (or group's) rect, in the coordinates it was placed in.</summary>
-        public static Rect GetLastRect() => Flow.last;
+        public static Rect GetLastRect() => Laid(Flow.last);
     }
 
     public static class GUILayout
