@@ -64,7 +64,7 @@ internal static class InscriptionBuilder
                     first = false;
                     // A character with no glyph draws nothing and advances 0.6 cells, matching
                     // LineWidth.
-                    if (!RuneGlyphs.TryGet(ch, out var g)) { pen += 0.6f; continue; }
+                    if (!RuneGlyphs.TryGet(ch, out var g)) { pen += RuneGlyphs.SpaceAdvance; continue; }
                     // The quad is Width wide but the pen advances only by Ink, so the ink is
                     // centred on the pen. For Width 1 and Ink 0.6, the quad starts 0.2 before the
                     // pen.
@@ -97,7 +97,7 @@ internal static class InscriptionBuilder
                 {
                     if (!first) pen -= s.Spacing;
                     first = false;
-                    if (!RuneGlyphs.TryGet(ch, out var g)) { pen -= 0.6f; continue; }
+                    if (!RuneGlyphs.TryGet(ch, out var g)) { pen -= RuneGlyphs.SpaceAdvance; continue; }
                     float y = pen - 0.5f - g.Top;
                     quads.Add(new Quad { Glyph = g,
                         Min = new Vector2(baseline - g.Width / 2f, y - g.Height),
@@ -117,7 +117,7 @@ internal static class InscriptionBuilder
         for (int i = 0; i < line.Length; i++)
         {
             if (i > 0) w += spacing;
-            w += RuneGlyphs.TryGet(line[i], out var g) ? g.Ink : 0.6f;
+            w += RuneGlyphs.TryGet(line[i], out var g) ? g.Ink : RuneGlyphs.SpaceAdvance;
         }
         return w;
     }
@@ -129,7 +129,7 @@ internal static class InscriptionBuilder
         for (int i = 0; i < line.Length; i++)
         {
             if (i > 0) h += spacing;
-            h += RuneGlyphs.TryGet(line[i], out _) ? 1f : 0.6f;
+            h += RuneGlyphs.TryGet(line[i], out _) ? 1f : RuneGlyphs.SpaceAdvance;
         }
         return h;
     }
