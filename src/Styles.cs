@@ -30,7 +30,7 @@ namespace RunicInscriptions
             Texture2D well = Tex(new Color(0.02f, 0.02f, 0.03f, 0.9f), new Color(0.30f, 0.25f, 0.18f, 1f));
             Texture2D button = Tex(new Color(0.18f, 0.15f, 0.12f, 1f), new Color(0.40f, 0.32f, 0.20f, 1f));
             Texture2D buttonHover = Tex(new Color(0.27f, 0.22f, 0.16f, 1f), new Color(0.70f, 0.55f, 0.30f, 1f));
-            Texture2D buttonOn = Tex(new Color(0.42f, 0.32f, 0.17f, 1f), new Color(0.95f, 0.78f, 0.45f, 1f));
+            Texture2D buttonOn = Tex(new Color(0.42f, 0.32f, 0.17f, 1f), Gold);
             // Edge and fill are the same colour, so the slot has no visible border.
             Texture2D slot = Tex(new Color(0.20f, 0.17f, 0.14f, 1f), new Color(0.20f, 0.17f, 0.14f, 1f));
             Texture2D fill = Tex(Gold, new Color(0.50f, 0.38f, 0.20f, 1f));
