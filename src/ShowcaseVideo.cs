@@ -162,11 +162,11 @@ namespace RunicInscriptions
             var msg = TestHarness.Arg("--runes-text") ?? "MERCI 9DOTS";
 
             // The preferred wall is the one the door faces away from.
-            var door3 = Showcase.Door();
-            Vector3 forward = door3 != null ? Vector3.ProjectOnPlane(door3.transform.forward, Vector3.up).normalized : Vector3.forward;
+            var doorObject = Showcase.Door();
+            Vector3 forward = doorObject != null ? Vector3.ProjectOnPlane(doorObject.transform.forward, Vector3.up).normalized : Vector3.forward;
             // Yaw of the reversed forward: forward (0, 0, 1) gives 180°.
             var doorYaw = Mathf.Atan2(-forward.x, -forward.z) * Mathf.Rad2Deg; // -n: the wall behind it
-            var ypos = TestHarness.Arg("--runes-wall-yaw");
+            var yawArg = TestHarness.Arg("--runes-wall-yaw");
             var eye = Showcase.Ground(door) + Vector3.up * 1.6f;
             var walls = new List<(float yaw, RaycastHit hit)>();
             for (var yaw = 0; yaw < 360; yaw += 5)
@@ -182,7 +182,7 @@ namespace RunicInscriptions
             if (walls.Count == 0) { Log("FAILED no wall around the door"); yield break; }
             // The argument overrides the door's preference. It is parsed with the invariant
             // culture so a decimal point reads the same everywhere; unparsable text throws.
-            var want = ypos != null ? float.Parse(ypos, CultureInfo.InvariantCulture) : doorYaw;
+            var want = yawArg != null ? float.Parse(yawArg, CultureInfo.InvariantCulture) : doorYaw;
             // DeltaAngle wraps, so yaw 355 is 5° from 0, not 355°.
             var wall = walls.OrderBy(x => Mathf.Abs(Mathf.DeltaAngle(x.yaw, want))).First();
             // The panel is checked for reach in both directions from the aim; the text is centred
@@ -196,11 +196,11 @@ namespace RunicInscriptions
             var right = Vector3.Cross(Vector3.up, -n);
             // Distance to the wall from 1.5 m in front of it, shifted along the wall; 3 when the
             // ray finds nothing.
-            float end(float along) => Cast(new Ray(target + right * along + n * 1.5f, -n), 3f, out var h) ? h.distance : 3f;
-            var atTarget = end(0);
+            float wallDistance(float along) => Cast(new Ray(target + right * along + n * 1.5f, -n), 3f, out var h) ? h.distance : 3f;
+            var atTarget = wallDistance(0);
             // The panel ends where the wall steps forward; 5 m either way is the search range.
-            var neg = -5f; for (float d = 0.05f; d <= 5; d += 0.05f) if (end(-d) < atTarget - 0.08f) { neg = -d; break; }
-            var pos = 5f; for (float d = 0.05f; d <= 5; d += 0.05f) if (end(d) < atTarget - 0.08f) { pos = d; break; }
+            var neg = -5f; for (float d = 0.05f; d <= 5; d += 0.05f) if (wallDistance(-d) < atTarget - 0.08f) { neg = -d; break; }
+            var pos = 5f; for (float d = 0.05f; d <= 5; d += 0.05f) if (wallDistance(d) < atTarget - 0.08f) { pos = d; break; }
             var mid = (neg + pos) / 2f;
             var extent = pos - neg;
             if (Cast(new Ray(target + right * mid + n * 1.5f, -n), 3f, out var cast)) target = cast.point;
