@@ -39,7 +39,7 @@ namespace RunicInscriptions
         float statusUntil;
         int dropped;
         Character character;
-        string scene;
+        string levelKey;
         static Texture2D dot;
 
         internal string RawText = "OUTWARD";
@@ -256,8 +256,8 @@ namespace RunicInscriptions
             // The key combines the scene name and the character UID. It is null during loading, so
             // coming back to the same place still counts as a change and reshows its inscriptions.
             var level = now ? SceneManagerHelper.ActiveSceneName + "|" + (string)ch.UID : null;
-            if (level == scene) return;
-            scene = level;
+            if (level == levelKey) return;
+            levelKey = level;
 
             // The window closes first so the selection and ghost from the old place do not linger.
             if (Open) Close();
